@@ -18,10 +18,11 @@ chown -R "$user:" "$home"
 [ -f "$dir/ssh_host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N '' -f "$dir/ssh_host_ed25519_key"
 
 if [ ! -f "$dir/ftps.pem" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=127.0.0.1/O=minobex-test $(date +%s)" \
         -addext subjectAltName=IP:127.0.0.1 -keyout "$dir/ftps.key" -out "$dir/ftps.pem" 2>/dev/null
 fi
-# Mono trusts the FTPS certificate through its own store.
+# Mono trusts the FTPS certificate through its own store. cert-sync drops a new certificate whose
+# subject matches one it removes, hence a subject of its own for each certificate.
 cat /etc/ssl/certs/ca-certificates.crt "$dir/ftps.pem" > "$dir/bundle.pem"
 cert-sync --quiet "$dir/bundle.pem"
 
