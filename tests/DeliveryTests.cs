@@ -38,11 +38,6 @@ namespace Minobex.SFTPDestination.Tests
                 "IsFileEncrypted=False", "CompressionType=None" }.Concat(more).ToArray();
         }
 
-        string[] Ftp(string connectionType)
-        {
-            return Sftp("FTPConnectionType=" + connectionType, "FTPPort=2121");
-        }
-
         static string Run(string program, string arguments)
         {
             var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -78,26 +73,17 @@ namespace Minobex.SFTPDestination.Tests
             Assert.Equal(report.Bytes, File.ReadAllBytes(Path.Combine(UploadFolder, _name + ".pdf")));
         }
 
-        [Fact]
-        public void PlainFtp()
+        [Theory]
+        [InlineData("FTP")]
+        [InlineData("FTPS")]
+        public void FtpAndExplicitFtps(string connectionType)
         {
             var report = new TestReport();
 
-            TestNotification notification = Deliver(report, Ftp("FTP"));
+            TestNotification notification = Deliver(report, Sftp("FTPConnectionType=" + connectionType, "FTPPort=2121"));
 
             Assert.Equal(report.Bytes, File.ReadAllBytes(Path.Combine(UploadFolder, _name + ".pdf")));
-            Assert.EndsWith("on \"ftp://127.0.0.1:2121\".", notification.Status);
-        }
-
-        [Fact]
-        public void ExplicitFtps()
-        {
-            var report = new TestReport();
-
-            TestNotification notification = Deliver(report, Ftp("FTPS"));
-
-            Assert.Equal(report.Bytes, File.ReadAllBytes(Path.Combine(UploadFolder, _name + ".pdf")));
-            Assert.EndsWith("on \"ftps://127.0.0.1:2121\".", notification.Status);
+            Assert.EndsWith("on \"" + connectionType.ToLower() + "://127.0.0.1:2121\".", notification.Status);
         }
 
         [Fact]

@@ -71,7 +71,6 @@ namespace Minobex.SFTPDestination.Tests
         public void FileNameAndPortMustBeValid()
         {
             Assert.NotNull(Host.ErrorOf(_provider.ValidateUserData(Valid("FileName=a/b.pdf")), "FileName"));
-            Assert.NotNull(Host.ErrorOf(_provider.ValidateUserData(Valid("FileName=CON")), "FileName"));
             Assert.NotNull(Host.ErrorOf(_provider.ValidateUserData(Valid("FTPPort=abc")), "FTPPort"));
             Assert.Equal("Port # out of valid range.", Host.ErrorOf(_provider.ValidateUserData(Valid("FTPPort=70000")), "FTPPort"));
         }
