@@ -26,7 +26,7 @@ namespace PgpCore
             }
         }
 
-        public PgpPublicKey EncryptionKey { get; }
+        internal PgpPublicKey EncryptionKey { get; }
     }
 
     public class PGP
