@@ -94,9 +94,9 @@ namespace Minobex.SFTPDestination
                                 if (tmpRegistrySetting == null && fromInstaller) {
                                     string[] tmpRegistryVersions = tmpProductKey.GetSubKeyNames();
                                     if (tmpRegistryVersions.Length > 0) {
-                                        // Subkey names are sorted as plain strings, not as
-                                        // versions, so "9.0" comes before "10.0".
-                                        tmpRegistryVersions = tmpRegistryVersions.OrderByDescending(s => s).ToArray();
+                                        // Subkey names are ordered as versions, so "10.0" comes before
+                                        // "9.0"; a name that is no version goes last.
+                                        tmpRegistryVersions = tmpRegistryVersions.OrderByDescending(s => Version.TryParse(s, out Version v) ? v : null).ToArray();
                                         string latestVersion = tmpRegistryVersions[0];
                                         Log.Verbose("Found version {0} under {1}", latestVersion, tmpProductKey.Name);
                                         using (RegistryKey tmpVersionKey = tmpProductKey.OpenSubKey(latestVersion)) {

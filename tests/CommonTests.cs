@@ -99,8 +99,8 @@ namespace Minobex.SFTPDestination.Tests
         {
             using (var productKey = Host.CreateProductKey())
             {
-                productKey.CreateSubKey("1.0").SetValue("Folder", "old");
-                productKey.CreateSubKey("2.0").SetValue("Folder", "new");
+                productKey.CreateSubKey("9.0").SetValue("Folder", "old");
+                productKey.CreateSubKey("10.0").SetValue("Folder", "new");
             }
 
             Assert.Equal("new", Common.GetRegistryKey("Folder", true));
