@@ -407,6 +407,24 @@ namespace Minobex.SFTPDestination
 
             using (var sftpClient = new SftpClient(new ConnectionInfo(settings.FTPHost.Value, Convert.ToInt32(settings.FTPPort.Value), settings.FTPUsername.Value, authenticationMethods.ToArray())))
             {
+                // The host key is trusted on first use and its fingerprint kept under the product
+                // key; a later key that differs is refused until that value is deleted.
+                sftpClient.HostKeyReceived += (sender, e) =>
+                {
+                    string hostKeyName = "SSHHostKey_" + settings.FTPHost.Value + ":" + settings.FTPPort.Value;
+                    string knownHostKey = Common.GetRegistryKey(hostKeyName);
+                    if (knownHostKey == null)
+                    {
+                        Common.SetRegistryKey(hostKeyName, e.FingerPrintSHA256);
+                    }
+
+                    e.CanTrust = knownHostKey == null || knownHostKey == e.FingerPrintSHA256;
+                    if (!e.CanTrust)
+                    {
+                        Log.Error("Host key SHA256:{0} differs from the one kept in the {1} setting", e.FingerPrintSHA256, hostKeyName);
+                    }
+                };
+
                 sftpClient.Connect();
                 Log.Debug("Connected to {0}:{1}", settings.FTPHost.Value, settings.FTPPort.Value);
 

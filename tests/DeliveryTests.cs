@@ -54,12 +54,20 @@ namespace Minobex.SFTPDestination.Tests
         public void SftpWithPassword()
         {
             var report = new TestReport();
+            Host.CreateProductKey().Dispose();
 
             TestNotification notification = Deliver(report, Sftp());
 
             Assert.Equal(report.Bytes, File.ReadAllBytes(Path.Combine(UploadFolder, _name + ".pdf")));
             Assert.Equal("The file \"" + _name + ".pdf\" has been uploaded to \"upload\" on \"sftp://127.0.0.1:2222\".", notification.Status);
             Assert.False(notification.Retry);
+
+            // The host key is kept on first use; a server with another key is refused.
+            Assert.NotNull(Common.GetRegistryKey("SSHHostKey_127.0.0.1:2222"));
+            Common.SetRegistryKey("SSHHostKey_127.0.0.1:2222", "another-key");
+            bool delivered = _provider.Deliver(new TestNotification { Report = new TestReport(), UserData = Host.Settings(Sftp()) });
+            Common.DeleteRegistryKey("SSHHostKey_127.0.0.1:2222");
+            Assert.False(delivered);
         }
 
         [Fact]
