@@ -297,8 +297,8 @@ namespace Minobex.SFTPDestination
                     {
                         // Every compression type other than "None" and "Zip" is treated as an
                         // encrypting type that needs a password. A new unencrypted type must be
-                        // added to this test.
-                        if (setting.Value != "None" && setting.Value != "Zip")
+                        // added to this test. An empty type means no compression, as in Deliver.
+                        if (!String.IsNullOrWhiteSpace(setting.Value) && setting.Value != "None" && setting.Value != "Zip")
                         {
                             if (String.IsNullOrEmpty(CompressionPassword.Value) && String.IsNullOrEmpty(CompressionPassword.Field))
                             {
